@@ -1,0 +1,12 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using System.Net.Http;
+
+namespace AiBoosterWinUI.Services;
+
+/// <summary>
+/// Session may be null when renewal yields no session; check Outcome.
+/// </summary>
+public readonly record struct FirebaseRefreshResult(
+    FirebaseSession? Session,
+    FirebaseAuthOutcome Outcome);
