@@ -14,7 +14,12 @@ public sealed class SubscriptionService
         Timeout = System.TimeSpan.FromSeconds(30)
     };
 
-    private const string BaseUrl = "https://subscriptions.example";
+    /// <summary>
+    /// The app's backend. AIBOOSTER_BACKEND_URL points it elsewhere, such as the stand-in under
+    /// stubs/backend; it is read on each use.
+    /// </summary>
+    public static string BaseUrl =>
+        (Environment.GetEnvironmentVariable("AIBOOSTER_BACKEND_URL") ?? "https://subscriptions.example").TrimEnd('/');
 
     private System.Threading.CancellationTokenSource _checkoutCts;
     private readonly object _checkoutGate = new object();
