@@ -1,8 +1,7 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
+using AiBoosterWinUI.Core;
 using AiBoosterWinUI.Services;
 using Xunit;
 
@@ -26,14 +25,7 @@ internal static class TestEnvironment
 
     public static string AppFolder => Path.Combine(DataDir, "AiBooster");
 
-    public static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
+    public static int FreePort() => VpnService.FreePort();
 }
 
 /// <summary>The backend stand-in from stubs/backend, started once and pointed at through AIBOOSTER_BACKEND_URL.</summary>
