@@ -78,7 +78,11 @@ public static class SystemProxyManager
                 return;
             }
             // The live values are written only after a backup succeeded or ownership was already
-            // held. Re-enabling while owned overwrites them without touching the backup.
+            // held. Re-enabling while owned overwrites them without touching the backed-up values,
+            // but the recorded server follows the port (a fallback or a changed setting), or
+            // restore would take our own value for a hand change and leave a dead port behind.
+            using (var backup = Registry.CurrentUser.CreateSubKey(BackupPath))
+                backup?.SetValue("AppliedServer", OurServer(port), RegistryValueKind.String);
             reg.SetValue("ProxyEnable", 1, RegistryValueKind.DWord);
             reg.SetValue("ProxyServer", OurServer(port), RegistryValueKind.String);
             // While connected, this list replaces the user's own override entirely; the original
