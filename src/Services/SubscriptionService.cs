@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net.Http.Headers;
 using System.Text.Json;
 
@@ -9,9 +10,9 @@ public sealed class SubscriptionService
 {
     public static SubscriptionService Shared { get; } = new SubscriptionService();
 
-    private static readonly System.Net.Http.HttpClient Http = new System.Net.Http.HttpClient
+    private static readonly HttpClient Http = new HttpClient
     {
-        Timeout = System.TimeSpan.FromSeconds(30)
+        Timeout = TimeSpan.FromSeconds(30)
     };
 
     /// <summary>
@@ -21,7 +22,7 @@ public sealed class SubscriptionService
     public static string BaseUrl =>
         (Environment.GetEnvironmentVariable("AIBOOSTER_BACKEND_URL") ?? "https://subscriptions.example").TrimEnd('/');
 
-    private System.Threading.CancellationTokenSource _checkoutCts;
+    private CancellationTokenSource _checkoutCts;
     private readonly object _checkoutGate = new object();
 
     public SubscriptionStatus LastStatus { get; private set; }
@@ -59,16 +60,16 @@ public sealed class SubscriptionService
     /// Only one checkout may be active at a time. This returns false and CancellationToken.None
     /// while one is pending, and the caller must call EndCheckout to free the slot.
     /// </summary>
-    public bool TryBeginCheckout(out System.Threading.CancellationToken ct)
+    public bool TryBeginCheckout(out CancellationToken ct)
     {
         lock (_checkoutGate)
         {
             if (_checkoutCts != null)
             {
-                ct = System.Threading.CancellationToken.None;
+                ct = CancellationToken.None;
                 return false;
             }
-            _checkoutCts = new System.Threading.CancellationTokenSource();
+            _checkoutCts = new CancellationTokenSource();
             ct = _checkoutCts.Token;
             return true;
         }
@@ -76,7 +77,7 @@ public sealed class SubscriptionService
 
     public void EndCheckout()
     {
-        System.Threading.CancellationTokenSource cts;
+        CancellationTokenSource cts;
         lock (_checkoutGate)
         {
             cts = _checkoutCts;
@@ -90,7 +91,7 @@ public sealed class SubscriptionService
         cts.Dispose();
     }
 
-    public async System.Threading.Tasks.Task<SubscriptionStatus> GetStatusAsync()
+    public async Task<SubscriptionStatus> GetStatusAsync()
     {
         var token = await AccountService.Shared.GetIdTokenAsync(false);
         if (token == null)
@@ -103,7 +104,7 @@ public sealed class SubscriptionService
             }
             return null;
         }
-        var status = ParseStatus(await SendAsync(System.Net.Http.HttpMethod.Get, "/subscriptions/status?app=aibooster", token, null));
+        var status = ParseStatus(await SendAsync(HttpMethod.Get, "/subscriptions/status?app=aibooster", token, null));
         // A failed or unparseable response keeps the previous LastStatus instead of clearing it,
         // so IsPremium does not flip to false on a transient error.
         if (status != null)
@@ -113,11 +114,11 @@ public sealed class SubscriptionService
         return status;
     }
 
-    public async System.Threading.Tasks.Task<PremiumCheckout> CreateCheckoutAsync()
+    public async Task<PremiumCheckout> CreateCheckoutAsync()
     {
         var token = await AccountService.Shared.GetIdTokenAsync(false);
         if (token == null) return null;
-        return ParseCheckout(await SendAsync(System.Net.Http.HttpMethod.Post, "/stripe/premium/checkout", token, new { app = "aibooster" }));
+        return ParseCheckout(await SendAsync(HttpMethod.Post, "/stripe/premium/checkout", token, new { app = "aibooster" }));
     }
 
     public static bool OpenInBrowser(string url)
@@ -126,7 +127,7 @@ public sealed class SubscriptionService
         {
             // UseShellExecute hands the URL to the shell so the default browser opens it. Any
             // failure to launch is reported as false.
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = url, UseShellExecute = true });
+            Process.Start(new ProcessStartInfo { FileName = url, UseShellExecute = true });
             return true;
         }
         catch
@@ -135,19 +136,19 @@ public sealed class SubscriptionService
         }
     }
 
-    public async System.Threading.Tasks.Task<bool> VerifyCheckoutAsync(string sessionId, System.Threading.CancellationToken ct = default)
+    public async Task<bool> VerifyCheckoutAsync(string sessionId, CancellationToken ct = default)
     {
         var token = await AccountService.Shared.GetIdTokenAsync(false);
         if (token == null) return false;
-        return ParseVerifyPaid(await SendAsync(System.Net.Http.HttpMethod.Post, "/stripe/premium/verify", token, new { sessionId }, ct));
+        return ParseVerifyPaid(await SendAsync(HttpMethod.Post, "/stripe/premium/verify", token, new { sessionId }, ct));
     }
 
-    public async System.Threading.Tasks.Task<bool> PollUntilPaidAsync(string sessionId, System.TimeSpan timeout, System.Threading.CancellationToken ct = default)
+    public async Task<bool> PollUntilPaidAsync(string sessionId, TimeSpan timeout, CancellationToken ct = default)
     {
         // The deadline is checked only between attempts, so with a 60 s timeout the last verify
         // can start just before 60 s and finish up to the 30 s HTTP timeout later.
-        var deadline = System.DateTime.UtcNow + timeout;
-        while (System.DateTime.UtcNow < deadline && !ct.IsCancellationRequested)
+        var deadline = DateTime.UtcNow + timeout;
+        while (DateTime.UtcNow < deadline && !ct.IsCancellationRequested)
         {
             if (await VerifyCheckoutAsync(sessionId, ct))
             {
@@ -163,9 +164,9 @@ public sealed class SubscriptionService
                 // Waits 3 s between verify calls. If the token is cancelled during the wait, the
                 // TaskCanceledException ends the loop, and the method returns false rather than
                 // throwing.
-                await System.Threading.Tasks.Task.Delay(System.TimeSpan.FromSeconds(3), ct);
+                await Task.Delay(TimeSpan.FromSeconds(3), ct);
             }
-            catch (System.Threading.Tasks.TaskCanceledException)
+            catch (TaskCanceledException)
             {
                 break;
             }
@@ -173,15 +174,15 @@ public sealed class SubscriptionService
         return false;
     }
 
-    private static async System.Threading.Tasks.Task<string> SendAsync(System.Net.Http.HttpMethod method, string path, string bearerToken, object payload, System.Threading.CancellationToken ct = default)
+    private static async Task<string> SendAsync(HttpMethod method, string path, string bearerToken, object payload, CancellationToken ct = default)
     {
         try
         {
-            using var req = new System.Net.Http.HttpRequestMessage(method, BaseUrl + path);
+            using var req = new HttpRequestMessage(method, BaseUrl + path);
             req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", bearerToken);
             if (payload != null)
             {
-                req.Content = new System.Net.Http.ByteArrayContent(JsonSerializer.SerializeToUtf8Bytes<object>(payload))
+                req.Content = new ByteArrayContent(JsonSerializer.SerializeToUtf8Bytes<object>(payload))
                 {
                     Headers = { ContentType = new MediaTypeHeaderValue("application/json") }
                 };
@@ -189,7 +190,7 @@ public sealed class SubscriptionService
             using var resp = await Http.SendAsync(req, ct);
             return await resp.Content.ReadAsStringAsync(ct);
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             // Every transport failure, timeout or cancellation becomes a JSON body with success
             // false, so the Parse methods return null or false instead of throwing.
