@@ -238,10 +238,10 @@ public sealed partial class MainWindow : Window
             }
             var (up, down) = totals.Value;
             TrafficStats.Text = $"↑ {FormatBytes(up)}  ↓ {FormatBytes(down)}";
-            var now2 = DateTime.UtcNow;
+            var sampledAt = DateTime.UtcNow;
             if (_lastSample != DateTime.MinValue)
             {
-                var seconds = (now2 - _lastSample).TotalSeconds;
+                var seconds = (sampledAt - _lastSample).TotalSeconds;
                 // Guards the division against a zero or backward interval.
                 if (seconds > 0)
                 {
@@ -257,7 +257,7 @@ public sealed partial class MainWindow : Window
             {
                 TrafficRate.Text = "Connected";
             }
-            _lastSample = now2;
+            _lastSample = sampledAt;
             _lastUp = up;
             _lastDown = down;
         }

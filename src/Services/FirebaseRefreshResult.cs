@@ -1,7 +1,3 @@
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Net.Http;
-
 namespace AiBoosterWinUI.Services;
 
 /// <summary>
